@@ -29,8 +29,8 @@ namespace BountyHunters
 
         internal static int GetRemainingRepeatBountyCap()
         {
-            // Never negative; once repeat earnings pass the cap, the remainder is 0.
-            return Mathf.Max(0, GetRepeatBountyCap() - Plugin.RepeatBountyEarnedTotal);
+            // Never negative; once all locked bounty reaches the cap, the remainder is 0.
+            return Mathf.Max(0, GetRepeatBountyCap() - GetTotalLockedBounty());
         }
 
         internal static int GetBaseExtractedHaul()
