@@ -509,7 +509,10 @@ namespace BountyHunters
                 return;
             }
 
-            UpdateHud();
+            if (Plugin.ShowBountyText == null || Plugin.ShowBountyText.Value)
+            {
+                UpdateHud();
+            }
         }
 
         private static void MaybeInjectLate()
