@@ -167,6 +167,7 @@ namespace BountyHunters
       {
         LevelStartHaulSnapshot = Mathf.Max(0, GetCurrentHaulWithoutInjectedBounty());
         DebugLog(string.Format("[BountyDebug] Level start haul snapshot={0:N0}", LevelStartHaulSnapshot));
+        BountyKillFeedIntegration.TryConnectToDeathEvents();
       }
       BountyTracking.PopulateInitialEnemyPool();
     }
