@@ -234,12 +234,13 @@ namespace BountyHunters
     }
 
     /// <summary>
-    /// Skips only when the death was already announced and polling has also seen it dead. If this
-    /// event fires first it pays, and the DeathAnnounced flag then stops polling from paying again.
+    /// Skips when the Kill Feed's death events pay the kills, or when the death was already
+    /// announced and polling has also seen it dead. If this event fires first it pays, and the
+    /// DeathAnnounced flag then stops polling from paying again.
     /// </summary>
     private static void HandleEnemyDeathFromEvent(EnemyViewState state)
     {
-      if (state == null)
+      if (state == null || IsKillFeedDeathTrackingActive)
         return;
       
       // Only process during final phase
