@@ -11,7 +11,7 @@ namespace BountyHunters.Example
   /// <summary>
   /// Does the host's part: creates the plug-in as the mod loader does, plays one level and a shop
   /// visit through the stand-in game, and prints what a player would see.
-  /// Arguments: [--haul N] [enemy names...]
+  /// Arguments: [--haul N] [--kill-feed] [enemy names...]
   /// </summary>
   internal static class Program
   {
@@ -21,11 +21,14 @@ namespace BountyHunters.Example
     private static void Main(string[] args)
     {
       int haul = 47300;
+      bool killFeed = false;
       var enemyNames = new List<string>();
       for (int i = 0; i < args.Length; i++)
       {
         if (args[i] == "--haul")
           haul = int.Parse(args[++i], CultureInfo.InvariantCulture);
+        else if (args[i] == "--kill-feed")
+          killFeed = true;
         else
           enemyNames.Add(args[i]);
       }
@@ -47,6 +50,15 @@ namespace BountyHunters.Example
       SemiFunc.InLevel = true;
       List<EnemyHealth> enemies = enemyNames.Select(name => enemyDirector.SpawnEnemy(name, 100).GetComponent<EnemyHealth>()).ToList();
       Console.WriteLine("== The level starts with: " + string.Join(", ", enemyNames));
+      if (killFeed)
+      {
+        // The Kill Feed mod starts, names one enemy type and reports each death, as that mod does.
+        Console.WriteLine($"== The Kill Feed starts and calls {enemyNames[0]} \"The Boss\"");
+        DenisUIKillFeed.EnemyDeathEvents.OnEnemyDeath = new DenisUIKillFeed.EnemyDeathEvent();
+        DenisUIKillFeed.Plugin.SetCustomEnemyName(enemyNames[0], "The Boss");
+        foreach (EnemyParent parent in enemyDirector.enemiesSpawned)
+          parent.GetComponent<EnemyHealth>().onDeath.AddListener(() => DenisUIKillFeed.EnemyDeathEvents.OnEnemyDeath.Invoke(parent.GetComponent<Enemy>(), parent, parent.enemyName));
+      }
       Play(round, 1f);
 
       Console.WriteLine($"== {enemyNames[0]} is hurt while the extractions are open");
