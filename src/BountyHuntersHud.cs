@@ -757,6 +757,17 @@ namespace BountyHunters
             // The xN count shows only from the second kill on.
             string multiplierPrefix = kills >= 2 ? $"<color={multiplierColor}>x{kills}</color>  " : string.Empty;
 
+            // A repeat kill of a living enemy shows both what it earned and what the next kill
+            // would pay.
+            if (isAlive && kills > 0)
+            {
+                int repeatNextPreview = BountyMoney.GetRewardPreviewForEnemy(enemyName);
+                if (repeatNextPreview > 0)
+                {
+                    return $"{multiplierPrefix}<color={aliveMonsterColor}>{displayName}</color>  <b><color=#06FD06>+${FormatCompactMoney(bounty)}</color></b>  <color={multiplierColor}>next ${FormatCompactMoney(repeatNextPreview)}</color>";
+                }
+            }
+
             if (bounty > 0)
             {
                 // Amounts with a bounty are highlighted while the flash and bounce timers run.
@@ -773,17 +784,6 @@ namespace BountyHunters
                 if (preview > 0)
                 {
                     return $"{multiplierPrefix}<color={aliveMonsterColor}>{displayName}</color>  <color={multiplierColor}>${FormatCompactMoney(preview)}</color>";
-                }
-            }
-
-            // A repeat kill of a living enemy shows both what it earned and what the next kill
-            // would pay.
-            if (isAlive && kills > 0)
-            {
-                int repeatNextPreview = BountyMoney.GetRewardPreviewForEnemy(enemyName);
-                if (repeatNextPreview > 0)
-                {
-                    return $"{multiplierPrefix}<color={aliveMonsterColor}>{displayName}</color>  <b><color=#06FD06>+${FormatCompactMoney(bounty)}</color></b>  <color={multiplierColor}>next ${FormatCompactMoney(repeatNextPreview)}</color>";
                 }
             }
 
