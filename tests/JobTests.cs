@@ -107,10 +107,7 @@ namespace BountyHunters.Tests
     public void ShopHandoff_ReadsTheTargetWhileArmed_SyncsTheCurrency_AndClearsOnceTheShopPulledItsItems()
     {
       var world = new World();
-      EnemyHealth reaper = world.Spawn("Reaper");
-      world.CloseExtractions(47300);
-      reaper.Hurt(100);
-      world.Play(1f);
+      world.PayAReaperAndInjectIt();
       string save = Path.GetTempFileName();
       File.WriteAllText(save, "20000");
       world.Stats.runStats["totalHaul"] = 30000;
@@ -175,10 +172,7 @@ namespace BountyHunters.Tests
     public void Disable_HidesTheHudAndClearsLevelAndShopState()
     {
       var world = new World();
-      EnemyHealth reaper = world.Spawn("Reaper");
-      world.CloseExtractions(47300);
-      reaper.Hurt(100);
-      world.Play(1f);
+      world.PayAReaperAndInjectIt();
       Assert.Equal(52300, world.Stats.GetRunStatTotalHaul());
 
       Plugin.Enabled.Value = false;
@@ -210,10 +204,7 @@ namespace BountyHunters.Tests
     public void Bridge_ExportsWhetherThePlugInRuns_TheLockedBounty_AndTheShopTarget()
     {
       var world = new World();
-      EnemyHealth reaper = world.Spawn("Reaper");
-      world.CloseExtractions(47300);
-      reaper.Hurt(100);
-      world.Play(1f);
+      world.PayAReaperAndInjectIt();
       Assert.True(BountyBridge.ShouldOverlayShowBounty());
       Assert.Equal(5000, BountyBridge.GetOverlayLockedBountyTotal());
       Assert.Equal(52300, BountyBridge.GetFinalShopTargetMoney());

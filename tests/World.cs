@@ -100,6 +100,15 @@ namespace BountyHunters.Tests
       Play(0.5f);
     }
 
+    /// <summary>A Reaper killed after the extractions closed with 47,300: 5K paid and injected.</summary>
+    internal void PayAReaperAndInjectIt()
+    {
+      EnemyHealth reaper = Spawn("Reaper");
+      CloseExtractions(47300);
+      reaper.Hurt(100);
+      Play(1f);
+    }
+
     /// <summary>Hurts the enemy to death over several frames.</summary>
     internal void Kill(EnemyHealth enemy)
     {
