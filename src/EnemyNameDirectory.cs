@@ -81,6 +81,7 @@ namespace BountyHunters
       // Heart Hugger
       { "HeartHugger", "Heart Hugger" },
       { "EnemyHeartHugger", "Heart Hugger" },
+      { "Heart Hugger", "Heart Hugger" },
       
       // Hidden
       { "Hidden", "Hidden" },

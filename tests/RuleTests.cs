@@ -49,6 +49,7 @@ namespace BountyHunters.Tests
       Assert.True(BountyRewardTable.TryGetReward("EnemyDuck", out int alias));
       Assert.True(BountyRewardTable.TryGetReward(" apex predator ", out int display));
       Assert.Equal(new[] { 2000, 2000 }, new[] { alias, display });
+      Assert.Equal("Heart Hugger", EnemyNameDirectory.Normalize(EnemyNameDirectory.Normalize("HeartHugger")));
       Assert.False(BountyRewardTable.TryGetReward("Nobody", out _));
       Assert.False(BountyRewardTable.TryGetReward("Unknown", out _));
       Assert.True(BountyRewardTable.TryGetReward("EnemyBang", out int zero));
