@@ -292,11 +292,11 @@ namespace BountyHunters
                 return 0;
             }
 
-            // The preview shows what a kill would pay, limited by the cap left; it stays at 0 when
-            // the total is at or above the cap.
+            // The preview shows what a kill would pay, limited by the cap left and floored to
+            // thousands as the award is; it stays at 0 when the total is at or above the cap.
             var (current, cap, _) = BountyEconomy.GetCapProgress();
             int remaining = cap - current;
-            return Math.Min(reward, Math.Max(0, remaining));
+            return BountyEconomy.FloorToBountyStep(Math.Min(reward, Math.Max(0, remaining)));
         }
 
         internal static void SyncRunCurrencyToPersistedTarget(string source)
@@ -726,8 +726,9 @@ namespace BountyHunters
             float slideX = Mathf.Lerp(-28f, 0f, showEase);
             Plugin.Root.GetComponent<RectTransform>().anchoredPosition = new Vector2(10f + slideX, -120f);
 
-            // Lines without their own size, all rows but the header, get the scaled row size.
-            string renderedText = string.Join("\n", lines.Select(line => line.Contains("<size=") ? line : $"<size={rowSize}>{line}</size>"));
+            // All rows but the header get the scaled row size; a paid amount's own size, scaled
+            // too, sits inside it.
+            string renderedText = string.Join("\n", lines.Select((line, index) => index == 0 ? line : $"<size={rowSize}>{line}</size>"));
 
             Plugin.Text.text = renderedText;
             Plugin.LastHudRenderedText = renderedText;
@@ -774,7 +775,7 @@ namespace BountyHunters
                 bool flashing = Plugin.MoneyFlashUntilByEnemyName.TryGetValue(enemyName, out float flashUntil) && Time.unscaledTime < flashUntil;
                 bool bouncing = Plugin.MoneyBounceUntilByEnemyName.TryGetValue(enemyName, out float bounceUntil) && Time.unscaledTime < bounceUntil;
                 string cashColor = flashing ? "#7DFF7D" : "#06FD06";
-                int bounceSize = bouncing ? 18 : 16;
+                int bounceSize = Mathf.RoundToInt((bouncing ? 18f : 16f) * Mathf.Clamp(Plugin.UiScale?.Value ?? 1f, 0.7f, 1f));
                 return $"{multiplierPrefix}<color={aliveMonsterColor}>{displayName}</color>  <b><size={bounceSize}><color={cashColor}>+${FormatCompactMoney(bounty)}</color></size></b>";
             }
 
