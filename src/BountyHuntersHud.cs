@@ -4,7 +4,6 @@ using System.Linq;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BountyHunters
 {

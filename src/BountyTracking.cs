@@ -1,14 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using TMPro;
-using Photon.Pun;
-using Photon.Realtime;
-using ExitGames.Client.Photon;
 using UnityEngine.Events;
 
 namespace BountyHunters
@@ -45,15 +38,15 @@ namespace BountyHunters
       if (Plugin.InitialEnemyPoolPopulated)
         return;
       EnemyDirector instance = EnemyDirector.instance;
-      if ((UnityEngine.Object) instance == (UnityEngine.Object) null || instance.enemiesSpawned == null)
+      if (instance == null || instance.enemiesSpawned == null)
         return;
       foreach (EnemyParent enemy in instance.enemiesSpawned)
       {
-        if (!((UnityEngine.Object) enemy == (UnityEngine.Object) null))
+        if (enemy != null)
         {
           // Blank names become "Monster" so the enemy still gets a slot and an order index.
           string enemyName = string.IsNullOrWhiteSpace(enemy.enemyName) ? "Monster" : enemy.enemyName;
-          if (!Plugin.EnemySlots.Contains<string>(enemyName, System.StringComparer.OrdinalIgnoreCase))
+          if (!Plugin.EnemySlots.Contains(enemyName, StringComparer.OrdinalIgnoreCase))
           {
             Plugin.EnemySlots.Add(enemyName);
             // The order index is the count before insertion, so types get 0, 1, 2… in first-seen
@@ -102,14 +95,14 @@ namespace BountyHunters
       // loop.
       var seen = new HashSet<int>();
       EnemyDirector instance = EnemyDirector.instance;
-      if ((UnityEngine.Object) instance == (UnityEngine.Object) null || instance.enemiesSpawned == null)
+      if (instance == null || instance.enemiesSpawned == null)
         return;
         
       foreach (EnemyParent enemyParent in instance.enemiesSpawned)
       {
-        if (!((UnityEngine.Object) enemyParent == (UnityEngine.Object) null))
+        if (enemyParent != null)
         {
-          int instanceId = ((UnityEngine.Object) ((Component) enemyParent).gameObject).GetInstanceID();
+          int instanceId = enemyParent.gameObject.GetInstanceID();
           seen.Add(instanceId);
           string enemyName = string.IsNullOrWhiteSpace(enemyParent.enemyName) ? "Monster" : enemyParent.enemyName;
           bool eligible = IsEligibleForBounty(enemyName);
@@ -119,7 +112,7 @@ namespace BountyHunters
           EnemyHealth enemyHealth = Plugin.GetEnemyHealth(enemy);
           // Without a health component, hp stays 0 and dead stays false, so polling can never pay
           // for that enemy.
-          bool hasHealth = (UnityEngine.Object) enemyHealth != (UnityEngine.Object) null && Plugin.GetEnemyHasHealth(enemy);
+          bool hasHealth = enemyHealth != null && Plugin.GetEnemyHasHealth(enemy);
           bool spawned = Plugin.GetParentSpawned(enemyParent);
           int currentHp = hasHealth ? Plugin.GetEnemyHealthCurrent(enemyHealth) : 0;
           bool dead = hasHealth && Plugin.GetEnemyHealthDead(enemyHealth);
@@ -127,7 +120,7 @@ namespace BountyHunters
 
           if (!Plugin.StableOrderByEnemyName.ContainsKey(normalizedEnemyName))
             Plugin.StableOrderByEnemyName[normalizedEnemyName] = Plugin.StableOrderByEnemyName.Count;
-          if (!Plugin.EnemySlots.Contains<string>(normalizedEnemyName, System.StringComparer.OrdinalIgnoreCase))
+          if (!Plugin.EnemySlots.Contains(normalizedEnemyName, StringComparer.OrdinalIgnoreCase))
             Plugin.EnemySlots.Add(normalizedEnemyName);
 
           EnemyViewState state;
@@ -278,7 +271,7 @@ namespace BountyHunters
       Plugin.StickyDisplayUntilByEnemyName[enemyName] = now + 18f;
       if (!Plugin.StableOrderByEnemyName.ContainsKey(enemyName))
         Plugin.StableOrderByEnemyName[enemyName] = Plugin.StableOrderByEnemyName.Count;
-      if (!Plugin.EnemySlots.Contains<string>(enemyName, System.StringComparer.OrdinalIgnoreCase))
+      if (!Plugin.EnemySlots.Contains(enemyName, StringComparer.OrdinalIgnoreCase))
         Plugin.EnemySlots.Add(enemyName);
       int reward;
       if (BountyRewardTable.TryGetReward(enemyName, out reward))
@@ -312,7 +305,7 @@ namespace BountyHunters
 
       // Only log missing rewards once per enemy name to avoid spam
       if (Plugin.LoggedSimpleRewardMissingNames.Add(enemyName))
-        Plugin.Logger.LogWarning((object) ("[BountyHunters] NO REWARD for enemy '" + enemyName + "' - check EnemyNameDirectory mapping"));
+        Plugin.Logger.LogWarning("[BountyHunters] NO REWARD for enemy '" + enemyName + "' - check EnemyNameDirectory mapping");
     }
 
     internal static void LockBountyReward(string enemyName, int reward, float now, bool uniqueClaim)
@@ -329,7 +322,7 @@ namespace BountyHunters
           string formattedAmount = FormatCompactMoney(newReward);
           SemiFunc.UIBigMessage("+" + formattedAmount, "{moneyeyes}", 25f, Color.green, Color.green);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
           Plugin.DebugLog("[BountyDebug] Failed to show bounty popup: " + ex.Message);
         }
@@ -345,7 +338,7 @@ namespace BountyHunters
         Plugin.LockedBountyByEnemyName[enemyName] = newReward;
       }
       // Case-insensitive, so every tracked instance of this type is marked.
-      foreach (EnemyViewState enemyViewState in Plugin.EnemyViews.Values.Where<EnemyViewState>((Func<EnemyViewState, bool>) (x => string.Equals(x.Name, enemyName, System.StringComparison.OrdinalIgnoreCase))))
+      foreach (EnemyViewState enemyViewState in Plugin.EnemyViews.Values.Where(x => string.Equals(x.Name, enemyName, StringComparison.OrdinalIgnoreCase)))
         enemyViewState.BountyLocked = true;
       if (uniqueClaim)
         Plugin.UniqueBountyEarnedTotal += newReward;
@@ -406,13 +399,13 @@ namespace BountyHunters
     {
       if (value >= 1000000)
       {
-        float num = (float) value / 1000000f;
-        return ((double) num >= 10.0 || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}M", (object) Mathf.RoundToInt(num)) : string.Format("{0:0.#}M", (object) num));
+        float num = value / 1000000f;
+        return num >= 10f || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}M", Mathf.RoundToInt(num)) : string.Format("{0:0.#}M", num);
       }
       if (value >= 1000)
       {
-        float num = (float) value / 1000f;
-        return ((double) num >= 10.0 || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}K", (object) Mathf.RoundToInt(num)) : string.Format("{0:0.#}K", (object) num));
+        float num = value / 1000f;
+        return num >= 10f || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}K", Mathf.RoundToInt(num)) : string.Format("{0:0.#}K", num);
       }
       return value.ToString("N0");
     }
