@@ -63,8 +63,7 @@ namespace BountyHunters
 
         internal static bool CanAwardBounty()
         {
-            int remaining = GetRemainingRepeatBountyCap();
-            return remaining > 0;
+            return GetRemainingRepeatBountyCap() > 0;
         }
 
         internal static int GetAwardedBountyAmount(int baseRewardAmount)

@@ -25,7 +25,7 @@ namespace BountyHunters
       }
       catch (System.Exception ex)
       {
-        Plugin.Logger.LogError((object) ("[BountyDebug] GetRunStatTotalHaul patch failed | error=" + ex.Message));
+        Plugin.Logger.LogError("[BountyDebug] GetRunStatTotalHaul patch failed | error=" + ex.Message);
       }
     }
 
@@ -44,7 +44,7 @@ namespace BountyHunters
       }
       catch (System.Exception ex)
       {
-        Plugin.Logger.LogError((object) ("[BountyDebug] GetRunStatCurrency patch failed | error=" + ex.Message));
+        Plugin.Logger.LogError("[BountyDebug] GetRunStatCurrency patch failed | error=" + ex.Message);
       }
     }
 
@@ -55,13 +55,11 @@ namespace BountyHunters
       try
       {
         bool armed = Plugin.ShopMoneyOverrideArmed;
-        string raw = __result;
-        int parsed;
         // The save file holds the haul as text. Text that does not parse as an int is returned
         // untouched, armed or not.
-        if (!int.TryParse(__result, out parsed))
+        if (!int.TryParse(__result, out int parsed))
         {
-          Plugin.DebugLog(string.Format("[BountyDebug] SaveFileGetTotalHaul patch | armed={0} | raw={1} | parseFailed=true | folder={2} | file={3} | persistedTarget={4:N0}", armed, raw, folderName, fileName, Plugin.PersistedShopTargetMoney));
+          Plugin.DebugLog(string.Format("[BountyDebug] SaveFileGetTotalHaul patch | armed={0} | raw={1} | parseFailed=true | folder={2} | file={3} | persistedTarget={4:N0}", armed, __result, folderName, fileName, Plugin.PersistedShopTargetMoney));
         }
         else
         {
@@ -75,7 +73,7 @@ namespace BountyHunters
       }
       catch (System.Exception ex)
       {
-        Plugin.Logger.LogError((object) ("[BountyDebug] SaveFileGetTotalHaul patch failed | error=" + ex.Message));
+        Plugin.Logger.LogError("[BountyDebug] SaveFileGetTotalHaul patch failed | error=" + ex.Message);
       }
     }
   }

@@ -79,9 +79,8 @@ namespace BountyHunters
     {
       if (!eligible || string.IsNullOrWhiteSpace(enemyName))
         return;
-      int reward;
       // A missing table entry and a zero reward are treated the same: the type is not recorded.
-      if (!BountyRewardTable.TryGetReward(enemyName, out reward) || reward <= 0)
+      if (!BountyRewardTable.TryGetReward(enemyName, out int reward) || reward <= 0)
         return;
       Plugin.EncounteredRewardableEnemyTypes.Add(enemyName);
     }
@@ -170,10 +169,9 @@ namespace BountyHunters
             state.CurrentHp = currentHp;
             state.LastHealth = currentHp;
             state.EligibleForBounty = eligible;
-            int lockedReward;
             // Recomputed by display name, so every instance of a type shows as locked once any one
             // of them has paid.
-            state.BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out lockedReward) && lockedReward > 0;
+            state.BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out int lockedReward) && lockedReward > 0;
           }
           else
           {
@@ -189,7 +187,7 @@ namespace BountyHunters
               CurrentHp = currentHp,
               LastHealth = currentHp,
               EligibleForBounty = eligible,
-              BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out int tempReward) && tempReward > 0,
+              BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out int lockedReward) && lockedReward > 0,
               RewardGrantedThisLife = false,
               HadAliveHealthSample = currentHp > 0 && !dead,
               HadDamageEvidence = false,
@@ -273,8 +271,7 @@ namespace BountyHunters
         Plugin.StableOrderByEnemyName[enemyName] = Plugin.StableOrderByEnemyName.Count;
       if (!Plugin.EnemySlots.Contains(enemyName, StringComparer.OrdinalIgnoreCase))
         Plugin.EnemySlots.Add(enemyName);
-      int reward;
-      if (BountyRewardTable.TryGetReward(enemyName, out reward))
+      if (BountyRewardTable.TryGetReward(enemyName, out int reward))
       {
         // The type is claimed before the cap check, so a capped or zero award still uses up its
         // unique claim.
@@ -294,11 +291,10 @@ namespace BountyHunters
           return;
         }
 
-        LockBountyReward(enemyName, adjustedReward, now, claimType == "unique");
+        LockBountyReward(enemyName, adjustedReward, now, uniqueClaim);
         
-        int killCount;
         // Read after LockBountyReward has incremented it, so the count includes this kill.
-        int kills = Plugin.KillCountByEnemyName.TryGetValue(enemyName, out killCount) ? killCount : 0;
+        Plugin.KillCountByEnemyName.TryGetValue(enemyName, out int kills);
         Plugin.DebugLog(string.Format("[Kill] enemy={0} | awarded={1:N0} | type={2} | kills={3} | {4}", enemyName, adjustedReward, claimType, kills, BountyEconomy.GetEconomyStatus()));
         return;
       }
