@@ -106,7 +106,6 @@ namespace BountyHunters
           string enemyName = string.IsNullOrWhiteSpace(enemyParent.enemyName) ? "Monster" : enemyParent.enemyName;
           bool eligible = IsEligibleForBounty(enemyName);
           TrackEncounteredEnemyType(enemyName, eligible);
-          string normalizedEnemyName = enemyName;
           Enemy enemy = Plugin.GetEnemyFromParent(enemyParent);
           EnemyHealth enemyHealth = Plugin.GetEnemyHealth(enemy);
           // Without a health component, hp stays 0 and dead stays false, so polling can never pay
@@ -117,10 +116,10 @@ namespace BountyHunters
           bool dead = hasHealth && Plugin.GetEnemyHealthDead(enemyHealth);
           bool alive = spawned && !dead;
 
-          if (!Plugin.StableOrderByEnemyName.ContainsKey(normalizedEnemyName))
-            Plugin.StableOrderByEnemyName[normalizedEnemyName] = Plugin.StableOrderByEnemyName.Count;
-          if (!Plugin.EnemySlots.Contains(normalizedEnemyName, StringComparer.OrdinalIgnoreCase))
-            Plugin.EnemySlots.Add(normalizedEnemyName);
+          if (!Plugin.StableOrderByEnemyName.ContainsKey(enemyName))
+            Plugin.StableOrderByEnemyName[enemyName] = Plugin.StableOrderByEnemyName.Count;
+          if (!Plugin.EnemySlots.Contains(enemyName, StringComparer.OrdinalIgnoreCase))
+            Plugin.EnemySlots.Add(enemyName);
 
           EnemyViewState state;
           if (Plugin.EnemyViews.TryGetValue(instanceId, out state))
@@ -144,13 +143,13 @@ namespace BountyHunters
               && dead 
               && !state.WasDead;
             if (dead && !state.WasDead)
-              Plugin.DebugLog(string.Format("[Death] {0} | final={1} | eligible={2} | announced={3} | aliveHad={4} | damageHad={5} | confirmed={6} | killFeedActive={7}", normalizedEnemyName, Plugin.FinalPhaseEntered, eligible, state.DeathAnnounced, state.HadAliveHealthSample, state.HadDamageEvidence, shouldFireDeath, IsKillFeedDeathTrackingActive));
+              Plugin.DebugLog(string.Format("[Death] {0} | final={1} | eligible={2} | announced={3} | aliveHad={4} | damageHad={5} | confirmed={6} | killFeedActive={7}", enemyName, Plugin.FinalPhaseEntered, eligible, state.DeathAnnounced, state.HadAliveHealthSample, state.HadDamageEvidence, shouldFireDeath, IsKillFeedDeathTrackingActive));
               
             // FALLBACK: Only process if Kill Feed is NOT active
             if (shouldFireDeath && !IsKillFeedDeathTrackingActive)
             {
-              Plugin.DebugLog("[Death] " + normalizedEnemyName + " - Processing kill (Kill Feed inactive)");
-              RegisterKillEvent(normalizedEnemyName);
+              Plugin.DebugLog("[Death] " + enemyName + " - Processing kill (Kill Feed inactive)");
+              RegisterKillEvent(enemyName);
               // This also blocks the death-event handler from paying for the same death again.
               state.DeathAnnounced = true;
             }
@@ -160,7 +159,7 @@ namespace BountyHunters
               state.RewardGrantedThisLife = false;
               state.DeathAnnounced = false;
             }
-            state.Name = normalizedEnemyName;
+            state.Name = enemyName;
             state.Alive = alive;
             state.Spawned = spawned;
             state.Dead = dead;
@@ -171,7 +170,7 @@ namespace BountyHunters
             state.EligibleForBounty = eligible;
             // Recomputed by display name, so every instance of a type shows as locked once any one
             // of them has paid.
-            state.BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out int lockedReward) && lockedReward > 0;
+            state.BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(enemyName, out int lockedReward) && lockedReward > 0;
           }
           else
           {
@@ -179,7 +178,7 @@ namespace BountyHunters
             // before it can pay.
             var newState = new EnemyViewState
             {
-              Name = normalizedEnemyName,
+              Name = enemyName,
               Alive = alive,
               Spawned = spawned,
               Dead = dead,
@@ -187,7 +186,7 @@ namespace BountyHunters
               CurrentHp = currentHp,
               LastHealth = currentHp,
               EligibleForBounty = eligible,
-              BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(normalizedEnemyName, out int lockedReward) && lockedReward > 0,
+              BountyLocked = Plugin.LockedBountyByEnemyName.TryGetValue(enemyName, out int lockedReward) && lockedReward > 0,
               RewardGrantedThisLife = false,
               HadAliveHealthSample = currentHp > 0 && !dead,
               HadDamageEvidence = false,
