@@ -17,7 +17,7 @@ namespace BountyHunters
 
     internal static class BountyEconomy
     {
-        internal static int GetRepeatBountyCap()
+        internal static int GetBountyCap()
         {
             // The configured percent is held to 25..100, with 25 when no config entry exists; e.g.
             // 40 gives 0.40 of the base haul.
@@ -26,10 +26,10 @@ namespace BountyHunters
             return FloorToBountyStep(Mathf.Max(0, Mathf.RoundToInt(GetBaseExtractedHaul() * capPercent)));
         }
 
-        internal static int GetRemainingRepeatBountyCap()
+        internal static int GetRemainingBountyCap()
         {
             // Never negative; once all locked bounty reaches the cap, the remainder is 0.
-            return Mathf.Max(0, GetRepeatBountyCap() - GetTotalLockedBounty());
+            return Mathf.Max(0, GetBountyCap() - GetTotalLockedBounty());
         }
 
         internal static int GetBaseExtractedHaul()
@@ -44,7 +44,7 @@ namespace BountyHunters
 
         internal static int GetMissionTotalBountyCeiling()
         {
-            return GetRepeatBountyCap();
+            return GetBountyCap();
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace BountyHunters
 
         internal static bool CanAwardBounty()
         {
-            return GetRemainingRepeatBountyCap() > 0;
+            return GetRemainingBountyCap() > 0;
         }
 
         internal static int GetAwardedBountyAmount(int baseRewardAmount)
@@ -73,7 +73,7 @@ namespace BountyHunters
                 return 0;
             }
 
-            int remaining = GetRemainingRepeatBountyCap();
+            int remaining = GetRemainingBountyCap();
             if (remaining <= 0)
             {
                 return 0;
@@ -108,8 +108,8 @@ namespace BountyHunters
         internal static string GetEconomyStatus()
         {
             return
-                $"cap={GetRepeatBountyCap():N0} | " +
-                $"remaining={GetRemainingRepeatBountyCap():N0} | " +
+                $"cap={GetBountyCap():N0} | " +
+                $"remaining={GetRemainingBountyCap():N0} | " +
                 $"unique={Plugin.UniqueBountyEarnedTotal:N0} | " +
                 $"repeat={Plugin.RepeatBountyEarnedTotal:N0} | " +
                 $"total={GetTotalLockedBounty():N0} | " +

@@ -16,11 +16,11 @@ namespace BountyHunters.Tests
       Plugin.LevelStartHaulSnapshot = 12700;
       Plugin.InjectedLockedBountyTotal = 4000;
       Plugin.BountyCapPercent.Value = 10;
-      Assert.Equal(10000, BountyEconomy.GetRepeatBountyCap());
+      Assert.Equal(10000, BountyEconomy.GetBountyCap());
       Plugin.BountyCapPercent.Value = 150;
-      Assert.Equal(43000, BountyEconomy.GetRepeatBountyCap());
+      Assert.Equal(43000, BountyEconomy.GetBountyCap());
       Plugin.LevelStartHaulSnapshot = 70000;
-      Assert.Equal(0, BountyEconomy.GetRepeatBountyCap());
+      Assert.Equal(0, BountyEconomy.GetBountyCap());
     }
 
     [Fact]
