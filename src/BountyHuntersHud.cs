@@ -646,7 +646,7 @@ namespace BountyHunters
             }
             else
             {
-                Plugin.ContractCompletedAt = -100000f;
+                Plugin.ContractCompletedAt = Plugin.NotYet;
             }
 
             string headerTextColor = reached ? "#7DFF7D" : headerColor;

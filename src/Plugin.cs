@@ -24,7 +24,7 @@ namespace BountyHunters
     internal const string PluginVersion = "1.0.0";
     /// <summary>The room property by which the host tells clients that it runs this plug-in.</summary>
     private const string HostActivationBeaconKey = PluginGuid + ".host";
-    private const float NotYet = -100000f;
+    internal const float NotYet = -100000f;
 
     internal enum TextColorMode { Colored, Neutral }
 
