@@ -793,7 +793,7 @@ namespace BountyHunters
         /// <summary>
         /// E.g. 1,500 gives "1.5K", 12,345 gives "12K", 2,000,000 gives "2M" and 999 stays "999".
         /// </summary>
-        private static string FormatCompactMoney(int value)
+        internal static string FormatCompactMoney(int value)
         {
             if (value >= 1000000)
             {

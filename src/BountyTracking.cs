@@ -314,7 +314,7 @@ namespace BountyHunters
         // A failed popup is caught so the reward is still recorded below.
         try
         {
-          string formattedAmount = FormatCompactMoney(newReward);
+          string formattedAmount = BountyHuntersHudPatch.FormatCompactMoney(newReward);
           SemiFunc.UIBigMessage("+" + formattedAmount, "{moneyeyes}", 25f, Color.green, Color.green);
         }
         catch (Exception ex)
@@ -384,25 +384,6 @@ namespace BountyHunters
 
       Plugin.DebugLog("[BountyDebug] Tick | simpleMode=true | alive=" + aliveEligibleCount.ToString() + " | locked=" + Plugin.LockedBountyByEnemyName.Count.ToString());
       Plugin.LastFinalPhaseLogTime = now;
-    }
-
-    /// <summary>
-    /// Examples: 999 gives "999", 1000 gives "1K", 1500 gives "1.5K", 12345 gives "12K", 999999
-    /// gives "1000K", and 2500000 gives "2.5M". The decimal separator follows the current culture.
-    /// </summary>
-    private static string FormatCompactMoney(int value)
-    {
-      if (value >= 1000000)
-      {
-        float num = value / 1000000f;
-        return num >= 10f || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}M", Mathf.RoundToInt(num)) : string.Format("{0:0.#}M", num);
-      }
-      if (value >= 1000)
-      {
-        float num = value / 1000f;
-        return num >= 10f || Mathf.Approximately(num, Mathf.Round(num)) ? string.Format("{0}K", Mathf.RoundToInt(num)) : string.Format("{0:0.#}K", num);
-      }
-      return value.ToString("N0");
     }
   }
 }
