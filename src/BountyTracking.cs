@@ -121,8 +121,7 @@ namespace BountyHunters
           if (!Plugin.EnemySlots.Contains(enemyName, StringComparer.OrdinalIgnoreCase))
             Plugin.EnemySlots.Add(enemyName);
 
-          EnemyViewState state;
-          if (Plugin.EnemyViews.TryGetValue(instanceId, out state))
+          if (Plugin.EnemyViews.TryGetValue(instanceId, out EnemyViewState state))
           {
             // Damage evidence needs two live samples with hp falling, for example 100 then 60.
             // Going from 100 straight to dead within one interval sets nothing, so polling won't
