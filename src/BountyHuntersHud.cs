@@ -587,7 +587,7 @@ namespace BountyHunters
             }
 
             float now = Time.unscaledTime;
-            float scale = Mathf.Clamp(Plugin.UiScale?.Value ?? 1f, 0.7f, 1f);
+            float scale = GetUiScale();
             int headerSize = Mathf.RoundToInt(20f * scale);
             int rowSize = Mathf.RoundToInt(16f * scale);
             var aliveNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -738,6 +738,9 @@ namespace BountyHunters
             return Plugin.StableOrderByEnemyName.TryGetValue(enemyName, out int value) ? value : int.MaxValue;
         }
 
+        /// <summary>The UiScale setting, held to 0.7..1.</summary>
+        private static float GetUiScale() => Mathf.Clamp(Plugin.UiScale?.Value ?? 1f, 0.7f, 1f);
+
         private static bool IsNeutralMode()
         {
             return Plugin.TextColor != null && Plugin.TextColor.Value == Plugin.TextColorMode.Neutral;
@@ -773,7 +776,7 @@ namespace BountyHunters
                 bool flashing = Plugin.MoneyFlashUntilByEnemyName.TryGetValue(enemyName, out float flashUntil) && Time.unscaledTime < flashUntil;
                 bool bouncing = Plugin.MoneyBounceUntilByEnemyName.TryGetValue(enemyName, out float bounceUntil) && Time.unscaledTime < bounceUntil;
                 string cashColor = flashing ? "#7DFF7D" : "#06FD06";
-                int bounceSize = Mathf.RoundToInt((bouncing ? 18f : 16f) * Mathf.Clamp(Plugin.UiScale?.Value ?? 1f, 0.7f, 1f));
+                int bounceSize = Mathf.RoundToInt((bouncing ? 18f : 16f) * GetUiScale());
                 return $"{multiplierPrefix}<color={aliveMonsterColor}>{displayName}</color>  <b><size={bounceSize}><color={cashColor}>+${FormatCompactMoney(bounty)}</color></size></b>";
             }
 
